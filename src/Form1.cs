@@ -30,7 +30,7 @@ namespace std {
             // When the capacity field is 8 or more, the first word holds a pointer to a separate
             // allocation that is freed here. The fields are then reset to the empty state.
             if (8u <= (uint)*(int*)((nint)a + 20)) {
-                Module1.delete(*(int*)a);
+                Module1.delete(*(void**)a);
             }
             int* ptr = (int*)((nint)a + 20);
             *ptr = 7;
@@ -440,8 +440,8 @@ namespace BARGAME
                 this.selectedindex1 = this.comboBox1.SelectedIndex;
                 this.selectedindex2 = this.comboBox2.SelectedIndex;
                 ThreadStart start = new ThreadStart(this.ThreadProcSafe);
-                // A new thread is started on each Start click. Pause only sets stop to 0; the old
-                // thread is not joined here.
+                // A new thread is started on each Start click. Pause only sets stop to 0; an old
+                // thread ends at its next round, as it is no longer backendthread.
                 Thread thread = new Thread(start);
                 this.backendthread = thread;
                 thread.Start();
@@ -465,8 +465,13 @@ namespace BARGAME
 
         private unsafe void Form2_FormClosed(object sender, FormClosedEventArgs e)
         {
-            // stop is cleared before town is freed so the background loop sees the pause.
+            // stop is cleared, and the background loop waited for, before town is freed. Events
+            // are pumped meanwhile, so the loop's Invoke calls can finish.
             this.stop = 0;
+            while (this.backendthread != null && !this.backendthread.Join(10))
+            {
+                Application.DoEvents();
+            }
             Town* ptr = this.town;
             if (ptr != null)
             {
