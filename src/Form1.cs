@@ -481,6 +481,7 @@ namespace BARGAME
                 Module1.delete((void*)ptr);
             }
             Module1.asr((void*)this.ultimategraph);
+            Module1.asr((void*)this.datax);
         }
 
         private unsafe void MarshalString(string s, std.az* os)

@@ -17,7 +17,7 @@ namespace BARGAME.Tests
         }
 
         [Fact]
-        public unsafe void StartPlaysRoundsIntoTheChosenGraphsAndPauseStopsThem()
+        public unsafe void StartPlaysRoundsIntoTheChosenGraphsAndPauseOrCloseStopsThem()
         {
             int* barcap = stackalloc int[] { 60, 25, 15 };
             Form2 form = new Form2(100.0, 3, barcap, true, 5, 60, 20, "");
@@ -42,7 +42,10 @@ namespace BARGAME.Tests
             pump(() => false, 500);
             Assert.Equal(paused, round.Text);
             Assert.InRange(int.Parse(paused), 6, 7);
+            button.PerformClick();
+            pump(() => round.Text != paused, 20000);
             form.Close();
+            Assert.False(form.backendthread.IsAlive);
         }
     }
 }
