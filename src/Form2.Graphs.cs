@@ -11,7 +11,7 @@ namespace BARGAME
         // avgstratscores, beststrat and numdeaths (the newest last), then bardist and agedist.
         private unsafe void ThreadProcSafe()
         {
-            std.az file = default(std.az);
+            std.AnsiString file = default(std.AnsiString);
             this.MarshalString(this.filename, &file);
             while (true)
             {

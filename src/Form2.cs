@@ -12,31 +12,31 @@ namespace std {
     [StructLayout(LayoutKind.Sequential, Size = 28), NativeCppClass, MiscellaneousBits(64), UnsafeValueType, DebugInfoInPDB]
     internal struct StringBuffer {
         [SpecialName]
-        public unsafe static void Construct(StringBuffer* a, StringBuffer* e) {
+        public unsafe static void Construct(StringBuffer* buffer, StringBuffer* source) {
             // The buffer is put in its empty state: capacity field (offset 20) = 7, length (offset
-            // 16) = 0, and the first character cleared. The alf call that follows then fills it
-            // from e.
-            int* ptr = (int*)((nint)a + 20);
+            // 16) = 0, and the first character cleared. The assign call that follows then fills it
+            // from source.
+            int* ptr = (int*)((nint)buffer + 20);
             *ptr = 7;
-            int* ptr2 = (int*)((nint)a + 16);
+            int* ptr2 = (int*)((nint)buffer + 16);
             *ptr2 = 0;
-            short* ptr3 = (short*)a;
+            short* ptr3 = (short*)buffer;
             *ptr3 = 0;
-            Module1.alf(a, e, 0u, uint.MaxValue);
+            Module1.assign(buffer, source, 0u, uint.MaxValue);
         }
 
         [SpecialName]
-        public unsafe static void Destroy(StringBuffer* a) {
+        public unsafe static void Destroy(StringBuffer* buffer) {
             // When the capacity field is 8 or more, the first word holds a pointer to a separate
             // allocation that is freed here. The fields are then reset to the empty state.
-            if (8u <= (uint)*(int*)((nint)a + 20)) {
-                Module1.delete(*(void**)a);
+            if (8u <= (uint)*(int*)((nint)buffer + 20)) {
+                Module1.delete(*(void**)buffer);
             }
-            int* ptr = (int*)((nint)a + 20);
+            int* ptr = (int*)((nint)buffer + 20);
             *ptr = 7;
-            int* ptr2 = (int*)((nint)a + 16);
+            int* ptr2 = (int*)((nint)buffer + 16);
             *ptr2 = 0;
-            short* ptr4 = (short*)a;
+            short* ptr4 = (short*)buffer;
             *ptr4 = 0;
         }
     }
@@ -119,8 +119,8 @@ namespace BARGAME
             bool flag = false;
             try
             {
-                // The 60 bytes are allocated first and handed to anm; if anm throws, flag2 stays
-                // false and the finally block frees the block so it does not leak.
+                // The 60 bytes are allocated first and handed to constructtown; if it throws, flag2
+                // stays false and the finally block frees the block so it does not leak.
                 Town* ptr = (Town*)Module1.@new(60u);
                 bool flag2 = false;
                 Town* ptr2;
@@ -128,7 +128,7 @@ namespace BARGAME
                 {
                     if (ptr != null)
                     {
-                        ptr2 = Module1.anm(ptr, numbars1, (int)numagents, barcap, ispercentcap, grpsize, avgage, alpha);
+                        ptr2 = Module1.constructtown(ptr, numbars1, (int)numagents, barcap, ispercentcap, grpsize, avgage, alpha);
                         flag2 = true;
                     }
                     else
@@ -147,7 +147,7 @@ namespace BARGAME
                     }
                 }
                 this.town = ptr2;
-                double* ptr3 = (double*)Module1.ass(68480u);
+                double* ptr3 = (double*)Module1.newarray(68480u);
                 this.ultimategraph = ptr3;
                 int num = 0;
                 do
@@ -157,7 +157,7 @@ namespace BARGAME
                 }
                 while (num < 68480);
                 this.filename = outputname;
-                double* ptr4 = (double*)Module1.ass(8000u);
+                double* ptr4 = (double*)Module1.newarray(8000u);
                 this.datax = ptr4;
                 int num2 = 0;
                 do
@@ -258,9 +258,9 @@ namespace BARGAME
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool a)
+        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
         {
-            if (a)
+            if (disposing)
             {
                 try
                 {
@@ -475,16 +475,16 @@ namespace BARGAME
             Town* ptr = this.town;
             if (ptr != null)
             {
-                // anu runs on the Town before delete frees its memory; the two calls must keep
-                // this order.
-                Module1.anu(ptr);
+                // destroytown runs on the Town before delete frees its memory; the two calls must
+                // keep this order.
+                Module1.destroytown(ptr);
                 Module1.delete((void*)ptr);
             }
-            Module1.asr((void*)this.ultimategraph);
-            Module1.asr((void*)this.datax);
+            Module1.deletearray((void*)this.ultimategraph);
+            Module1.deletearray((void*)this.datax);
         }
 
-        private unsafe void MarshalString(string s, std.az* os)
+        private unsafe void MarshalString(string s, std.AnsiString* os)
         {
             // StringToHGlobalAnsi gives a null-terminated ANSI copy. The loop below counts bytes
             // up to the terminator, so an empty string gives length 0.
@@ -500,8 +500,8 @@ namespace BARGAME
             }
             int num = (int)(ptr2 - ptr);
             // The length passes without the terminator; the HGlobal copy is freed right after, so
-            // aky must not keep the pointer.
-            Module1.aky(os, ptr, (uint)num);
+            // assign must not keep the pointer.
+            Module1.assign(os, ptr, (uint)num);
             IntPtr intPtr = new IntPtr((void*)ptr);
             Marshal.FreeHGlobal(intPtr);
         }

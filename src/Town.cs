@@ -56,7 +56,7 @@ namespace BARGAME
 
 internal static partial class Module1
 {
-    public unsafe static Town* anm(Town* t, int numbars, int numagents, int* barcap, bool ispercentcap, int grpsize, int avgage, int alpha)
+    public unsafe static Town* constructtown(Town* t, int numbars, int numagents, int* barcap, bool ispercentcap, int grpsize, int avgage, int alpha)
     {
         t->numbars = numbars;
         t->numagents = numagents;
@@ -64,40 +64,40 @@ internal static partial class Module1
         t->avgage = avgage;
         t->alpha = alpha;
         t->seed = (uint)Environment.TickCount | 1u;
-        t->bars = (bar*)Module1.ass((uint)(numbars * sizeof(bar)));
+        t->bars = (bar*)Module1.newarray((uint)(numbars * sizeof(bar)));
         for (int i = 0; i < numbars; i++)
         {
             t->bars[i].capacity = ispercentcap ? (barcap[i] * numagents / 100) : barcap[i];
         }
-        t->agents = (agent*)Module1.ass((uint)(numagents * sizeof(agent)));
+        t->agents = (agent*)Module1.newarray((uint)(numagents * sizeof(agent)));
         for (int i = 0; i < numagents; i++)
         {
             agent* a = t->agents + i;
-            a->strategies = (strategy*)Module1.ass((uint)(grpsize * sizeof(strategy)));
+            a->strategies = (strategy*)Module1.newarray((uint)(grpsize * sizeof(strategy)));
             Module1.born(t, a);
             a->age = Module1.rnd(t, a->lifespan);
         }
-        t->graph = (pass_graph*)Module1.ass((uint)sizeof(pass_graph));
-        t->graph->bardist = (int*)Module1.ass((uint)(numbars * 4));
-        t->graph->agedist = (int*)Module1.ass(400u);
+        t->graph = (pass_graph*)Module1.newarray((uint)sizeof(pass_graph));
+        t->graph->bardist = (int*)Module1.newarray((uint)(numbars * 4));
+        t->graph->agedist = (int*)Module1.newarray(400u);
         return t;
     }
 
-    public unsafe static void anu(Town* t)
+    public unsafe static void destroytown(Town* t)
     {
         for (int i = 0; i < t->numagents; i++)
         {
-            Module1.asr(t->agents[i].strategies);
+            Module1.deletearray(t->agents[i].strategies);
         }
-        Module1.asr(t->agents);
-        Module1.asr(t->bars);
-        Module1.asr(t->graph->bardist);
-        Module1.asr(t->graph->agedist);
-        Module1.asr(t->graph);
+        Module1.deletearray(t->agents);
+        Module1.deletearray(t->bars);
+        Module1.deletearray(t->graph->bardist);
+        Module1.deletearray(t->graph->agedist);
+        Module1.deletearray(t->graph);
     }
 
     // Plays one round of t and appends its figures to the file that file names, if any.
-    public unsafe static pass_graph* playround(Town* t, std.az* file)
+    public unsafe static pass_graph* playround(Town* t, std.AnsiString* file)
     {
         // What a strategy of each lag chooses: the bar with the most room predicted, or -1 (home).
         int* choice = stackalloc int[bar.memory + 1];

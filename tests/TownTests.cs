@@ -8,7 +8,7 @@ namespace BARGAME.Tests
         private static Town* build(int numagents, bool ispercentcap, int avgage, int alpha)
         {
             int* barcap = stackalloc int[] { 60, 25, 15 };
-            return Module1.anm((Town*)Module1.@new(60u), 3, numagents, barcap, ispercentcap, 5, avgage, alpha);
+            return Module1.constructtown((Town*)Module1.@new(60u), 3, numagents, barcap, ispercentcap, 5, avgage, alpha);
         }
 
         [Fact]
@@ -24,7 +24,7 @@ namespace BARGAME.Tests
         public void ARoundsFiguresAgreeWithEachOther()
         {
             Town* town = build(100, true, 60, 20);
-            std.az file = default(std.az);
+            std.AnsiString file = default(std.AnsiString);
             int wins = 0;
             for (int round = 0; round < 50; round++)
             {
@@ -58,7 +58,7 @@ namespace BARGAME.Tests
         public void ShortLivesBringDeathsAndNewbornsInTheirPlace()
         {
             Town* town = build(100, true, 2, 20);
-            std.az file = default(std.az);
+            std.AnsiString file = default(std.AnsiString);
             int deaths = 0;
             for (int round = 0; round < 10; round++)
             {
@@ -74,7 +74,7 @@ namespace BARGAME.Tests
         {
             Town* still = build(100, true, 60, 0);
             Town* last = build(100, true, 60, 100);
-            std.az file = default(std.az);
+            std.AnsiString file = default(std.AnsiString);
             for (int round = 0; round < 20; round++)
             {
                 Assert.Equal(0.0, Module1.playround(still, &file)->beststrat);
@@ -95,12 +95,12 @@ namespace BARGAME.Tests
         {
             string path = Path.GetTempFileName();
             File.Delete(path);
-            std.az file = default(std.az);
+            std.AnsiString file = default(std.AnsiString);
             fixed (byte* name = System.Text.Encoding.Default.GetBytes(path))
             {
-                Module1.aky(&file, (sbyte*)name, (uint)path.Length);
+                Module1.assign(&file, (sbyte*)name, (uint)path.Length);
             }
-            std.az empty = default(std.az);
+            std.AnsiString empty = default(std.AnsiString);
             Town* town = build(100, true, 60, 20);
             for (int round = 0; round < 3; round++)
             {
