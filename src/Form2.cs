@@ -16,12 +16,9 @@ namespace std {
             // The buffer is put in its empty state: capacity field (offset 20) = 7, length (offset
             // 16) = 0, and the first character cleared. The assign call that follows then fills it
             // from source.
-            int* ptr = (int*)((nint)buffer + 20);
-            *ptr = 7;
-            int* ptr2 = (int*)((nint)buffer + 16);
-            *ptr2 = 0;
-            short* ptr3 = (short*)buffer;
-            *ptr3 = 0;
+            *(int*)((nint)buffer + 20) = 7;
+            *(int*)((nint)buffer + 16) = 0;
+            *(short*)buffer = 0;
             Module1.assign(buffer, source, 0u, uint.MaxValue);
         }
 
@@ -32,12 +29,9 @@ namespace std {
             if (8u <= (uint)*(int*)((nint)buffer + 20)) {
                 Module1.delete(*(void**)buffer);
             }
-            int* ptr = (int*)((nint)buffer + 20);
-            *ptr = 7;
-            int* ptr2 = (int*)((nint)buffer + 16);
-            *ptr2 = 0;
-            short* ptr4 = (short*)buffer;
-            *ptr4 = 0;
+            *(int*)((nint)buffer + 20) = 7;
+            *(int*)((nint)buffer + 16) = 0;
+            *(short*)buffer = 0;
         }
     }
     [NativeCppClass, DebugInfoInPDB, MiscellaneousBits(64)]
@@ -147,8 +141,7 @@ namespace BARGAME
                     }
                 }
                 this.town = ptr2;
-                double* ptr3 = (double*)Module1.newarray(68480u);
-                this.ultimategraph = ptr3;
+                this.ultimategraph = (double*)Module1.newarray(68480u);
                 int num = 0;
                 do
                 {
@@ -157,8 +150,7 @@ namespace BARGAME
                 }
                 while (num < 68480);
                 this.filename = outputname;
-                double* ptr4 = (double*)Module1.newarray(8000u);
-                this.datax = ptr4;
+                this.datax = (double*)Module1.newarray(8000u);
                 int num2 = 0;
                 do
                 {
