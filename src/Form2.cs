@@ -6,12 +6,10 @@ using System.Runtime.ExceptionServices;
 using System.Runtime.InteropServices;
 using System.Threading;
 using System.Windows.Forms;
-using Microsoft.VisualC;
 
 namespace std {
-    [StructLayout(LayoutKind.Sequential, Size = 28), NativeCppClass, MiscellaneousBits(64), UnsafeValueType, DebugInfoInPDB]
+    [StructLayout(LayoutKind.Sequential, Size = 28)]
     internal struct StringBuffer {
-        [SpecialName]
         public unsafe static void Construct(StringBuffer* buffer, StringBuffer* source) {
             // The buffer is put in its empty state: capacity field (offset 20) = 7, length (offset
             // 16) = 0, and the first character cleared. The assign call that follows then fills it
@@ -22,7 +20,6 @@ namespace std {
             Module1.assign(buffer, source, 0u, uint.MaxValue);
         }
 
-        [SpecialName]
         public unsafe static void Destroy(StringBuffer* buffer) {
             // When the capacity field is 8 or more, the first word holds a pointer to a separate
             // allocation that is freed here. The fields are then reset to the empty state.
@@ -34,15 +31,11 @@ namespace std {
             *(short*)buffer = 0;
         }
     }
-    [NativeCppClass, DebugInfoInPDB, MiscellaneousBits(64)]
     internal struct ScratchType {
-        [SpecialName]
         public unsafe static void Initialize(ScratchType* a, ScratchType* e) {
         }
     }
-    [DebugInfoInPDB, MiscellaneousBits(64), NativeCppClass]
     internal struct MarkerType {
-        [SpecialName]
         public unsafe static void Reset(MarkerType* a, MarkerType* e) {
         }
     }
@@ -105,7 +98,7 @@ namespace BARGAME
 
         private IContainer components;
 
-        public unsafe Form2(double numagents, int numbars1, int* barcap, [MarshalAs(UnmanagedType.U1)] bool ispercentcap, int grpsize, int avgage, int alpha, string outputname)
+        public unsafe Form2(double numagents, int numbars1, int* barcap, bool ispercentcap, int grpsize, int avgage, int alpha, string outputname)
         {
             this.numbars = numbars1;
             // flag is set only after InitializeComponent returns; if any step before that throws,
@@ -250,7 +243,7 @@ namespace BARGAME
         }
 
         [HandleProcessCorruptedStateExceptions]
-        protected override void Dispose([MarshalAs(UnmanagedType.U1)] bool disposing)
+        protected override void Dispose(bool disposing)
         {
             if (disposing)
             {
